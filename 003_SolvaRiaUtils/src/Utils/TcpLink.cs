@@ -21,7 +21,6 @@ public abstract class TcpLink : AsyncQueue<Func<Task>>
     private bool _disposed;
     internal const int MaxReceiveBuffer = 2048;
     private Socket? _tcpSocket;
-    private string _unparsedReceivedData = string.Empty;
     private readonly Encoding _encoding;
     private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
 
@@ -265,10 +264,6 @@ public abstract class TcpLink : AsyncQueue<Func<Task>>
 
             Logger.Info($"Bound to TCP port {_tcpListenerPort}");
 
-            // Leftover partial data from an earlier connection must not be glued onto new
-            // messages.
-            _unparsedReceivedData = string.Empty;
-
             // The value 42 is the backlog of pending connections.
             _tcpSocket.Listen(42);
 
@@ -380,7 +375,7 @@ public abstract class TcpLink : AsyncQueue<Func<Task>>
 
     private void StoreConnectedSocketAndReceiveData(Socket connectedSocket, int remotePort)
     {
-        var connectedTcpSocketParams = new ConnectedTcpSocketParams(connectedSocket, remotePort);
+        var connectedTcpSocketParams = new ConnectedTcpSocketParams(connectedSocket, remotePort) { Decoder = _encoding.GetDecoder() };
 
         lock (_connectedTcpSocketParams)
         {
@@ -487,22 +482,22 @@ public abstract class TcpLink : AsyncQueue<Func<Task>>
             }
 
             var received = connectedSocket.EndReceive(asyncResult);
-            var receivedData = string.Empty;
 
-            // Zero bytes means the peer closed the connection. In that case no new receive is
-            // started, and the peer is not removed or reported here.
-            if (received > 0)
+            // Zero bytes means the peer closed the connection. It is removed, and the subclass is
+            // told through OnPeerDisconnected.
+            if (received == 0)
             {
-                // Each chunk is decoded on its own. A multi-byte character split across the
-                // 2048-byte buffer boundary decodes wrongly.
-                receivedData = _encoding.GetString(connectedTcpSocketParams.ReceiveBuffer, 0, received);
-                OnReceivedData(receivedData, connectedTcpSocketParams.RemotePort);
-            }
+                Logger.Info("Peer closed the connection");
+                RemoveConnectedSocket(connectedTcpSocketParams);
 
-            if (string.IsNullOrEmpty(receivedData))
-            {
                 return;
             }
+
+            // The peer's own decoder keeps the bytes of a multi-byte character split across the
+            // 2048-byte buffer boundary until the next chunk completes it.
+            var receivedChars = new char[_encoding.GetMaxCharCount(received)];
+            var receivedData = new string(receivedChars, 0, connectedTcpSocketParams.Decoder.GetChars(connectedTcpSocketParams.ReceiveBuffer, 0, received, receivedChars, 0));
+            OnReceivedData(receivedData, connectedTcpSocketParams);
 
             if (_disposed)
             {
@@ -520,7 +515,7 @@ public abstract class TcpLink : AsyncQueue<Func<Task>>
         }
     }
 
-    private void OnReceivedData(string data, int remotePort)
+    private void OnReceivedData(string data, ConnectedTcpSocketParams connectedTcpSocketParams)
     {
         if (_disposed)
         {
@@ -531,11 +526,11 @@ public abstract class TcpLink : AsyncQueue<Func<Task>>
         // chunks are handled one after another in arrival order.
         Enqueue(() =>
                 {
-                    return OnReceivedDataAsync(data, remotePort);
+                    return OnReceivedDataAsync(data, connectedTcpSocketParams);
                 });
     }
 
-    private async Task OnReceivedDataAsync(string data, int remotePort)
+    private async Task OnReceivedDataAsync(string data, ConnectedTcpSocketParams connectedTcpSocketParams)
     {
         if (_disposed)
         {
@@ -546,14 +541,13 @@ public abstract class TcpLink : AsyncQueue<Func<Task>>
         {
             try
             {
-                // The buffer is shared by every connected peer, so data from two peers can
-                // interleave in it. Each appended chunk is parsed as a whole only because the
-                // queue runs one handler at a time, in order.
-                _unparsedReceivedData += data;
+                // Each peer keeps its own unparsed text, so the partial messages of two peers never
+                // interleave. The queue runs one handler at a time, in order.
+                connectedTcpSocketParams.UnparsedReceivedData += data;
 
                 while (true)
                 {
-                    var (messageStartPosition, messageEndPosition) = FindRequestPosInUnparsedReceivedData();
+                    var (messageStartPosition, messageEndPosition) = FindRequestPosInUnparsedReceivedData(connectedTcpSocketParams);
 
                     // With no complete end tag yet, the partial message stays buffered until the
                     // next read appends more data.
@@ -568,7 +562,7 @@ public abstract class TcpLink : AsyncQueue<Func<Task>>
 
                     try
                     {
-                        var message = _unparsedReceivedData.Substring(messageStartPosition, length);
+                        var message = connectedTcpSocketParams.UnparsedReceivedData.Substring(messageStartPosition, length);
                         Logger.Trace("Parse: " + message);
                         var messageDoc = new XmlDocument();
                         messageDoc.LoadXml(message);
@@ -580,7 +574,7 @@ public abstract class TcpLink : AsyncQueue<Func<Task>>
 
                             if (messageContent != null)
                             {
-                                OnXmlMessageReceived(messageContent, remotePort);
+                                OnXmlMessageReceived(messageContent, connectedTcpSocketParams.RemotePort);
                             }
                         }
                     }
@@ -593,8 +587,8 @@ public abstract class TcpLink : AsyncQueue<Func<Task>>
                     // loop can handle several messages that arrived in one read. The start
                     // position is always 0 here, because the search trims any leading text before
                     // the start tag.
-                    _unparsedReceivedData = length < _unparsedReceivedData.Length
-                        ? _unparsedReceivedData[(messageStartPosition + length)..]
+                    connectedTcpSocketParams.UnparsedReceivedData = length < connectedTcpSocketParams.UnparsedReceivedData.Length
+                        ? connectedTcpSocketParams.UnparsedReceivedData[(messageStartPosition + length)..]
                         : string.Empty;
                 }
             }
@@ -605,21 +599,21 @@ public abstract class TcpLink : AsyncQueue<Func<Task>>
         });
     }
 
-    private (int messageStartPosition, int messageEndPosition) FindRequestPosInUnparsedReceivedData()
+    private (int messageStartPosition, int messageEndPosition) FindRequestPosInUnparsedReceivedData(ConnectedTcpSocketParams connectedTcpSocketParams)
     {
-        if (string.IsNullOrEmpty(_unparsedReceivedData))
+        if (string.IsNullOrEmpty(connectedTcpSocketParams.UnparsedReceivedData))
         {
             return (-1, -1);
         }
 
-        var messageStartPosition = _unparsedReceivedData.IndexOf(MessageStartTag, StringComparison.Ordinal);
+        var messageStartPosition = connectedTcpSocketParams.UnparsedReceivedData.IndexOf(MessageStartTag, StringComparison.Ordinal);
 
-        // Text with no start tag anywhere is discarded as a whole. A start tag split across two
-        // reads is lost this way.
+        // Text with no start tag anywhere is discarded, but for its last characters: they may be
+        // the beginning of a start tag split across two reads.
         if (messageStartPosition == -1)
         {
-            Logger.Trace(MessageStartTag + " not found: " + _unparsedReceivedData);
-            _unparsedReceivedData = string.Empty;
+            Logger.Trace(MessageStartTag + " not found: " + connectedTcpSocketParams.UnparsedReceivedData);
+            connectedTcpSocketParams.UnparsedReceivedData = connectedTcpSocketParams.UnparsedReceivedData[Math.Max(0, connectedTcpSocketParams.UnparsedReceivedData.Length - MessageStartTag.Length + 1)..];
 
             return (-1, -1);
         }
@@ -628,12 +622,12 @@ public abstract class TcpLink : AsyncQueue<Func<Task>>
         // message as starting at position 0.
         if (messageStartPosition != 0)
         {
-            _unparsedReceivedData = _unparsedReceivedData[messageStartPosition..];
+            connectedTcpSocketParams.UnparsedReceivedData = connectedTcpSocketParams.UnparsedReceivedData[messageStartPosition..];
             messageStartPosition = 0;
         }
 
         // This finds the first end tag, so a message must not contain a nested element named msg.
-        var messageEndPosition = _unparsedReceivedData.IndexOf(MessageEndTag, StringComparison.Ordinal);
+        var messageEndPosition = connectedTcpSocketParams.UnparsedReceivedData.IndexOf(MessageEndTag, StringComparison.Ordinal);
 
         return (messageStartPosition, messageEndPosition);
     }
@@ -941,9 +935,9 @@ public abstract class TcpLink : AsyncQueue<Func<Task>>
                 var tcpConnectionInformationArray = ipGlobalProperties.GetActiveTcpConnections();
                 var ipEndPointArray = ipGlobalProperties.GetActiveTcpListeners();
 
-                // The end port is exclusive here. 0 means no port in the range was free, and
+                // Both bounds are inclusive. 0 means no port in the range was free, and
                 // ListenAsync relies on that.
-                for (var currentPort = startPort; currentPort < endPort; currentPort++)
+                for (var currentPort = startPort; currentPort <= endPort; currentPort++)
                 {
                     // A port is skipped if it is reserved, used by an active connection, or has a
                     // listener. The port can still be taken between this check and the bind.
