@@ -51,13 +51,14 @@ internal sealed class RegistryListener() : TcpLink(Encoding.UTF8)
         var state = cached == null ? RegistrationState.Registered : RegistrationState.Updated;
         if (cached == null)
         {
+            var lineId = _cache.Items.Length + 1;
             cached = new CachedRegistration
                      {
                          AppId = request.AppId,
                          AppName = request.AppName,
                          WindowsUserName = request.WindowsUserName,
-                         PermanentLineId = _cache.Items.Length + 1,
-                         TapiLineName = $"SolvaRia Line {_cache.Items.Length + 1}"
+                         PermanentLineId = lineId,
+                         TapiLineName = $"SolvaRia Line {lineId}"
                      };
             _cache.Add(cached);
         }
