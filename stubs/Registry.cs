@@ -22,7 +22,7 @@ internal enum RegistryValueKind
     DWord
 }
 
-internal sealed class RegistryKey
+internal sealed class RegistryKey : IDisposable
 {
     private readonly string _path;
     private readonly bool _writable;
@@ -69,5 +69,12 @@ internal sealed class RegistryKey
         var path = Path.Combine(_path, name);
 
         return File.Exists(path) ? int.Parse(File.ReadAllText(path)) : defaultValue;
+    }
+
+    /// <summary>
+    /// A key here is only a folder path, so there is no handle to release.
+    /// </summary>
+    public void Dispose()
+    {
     }
 }

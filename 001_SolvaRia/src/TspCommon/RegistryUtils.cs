@@ -60,10 +60,11 @@ public static class RegistryUtils
             }
 
             if (regKeyLocalMachine == null) return;
+            using var localMachineKey = regKeyLocalMachine;
 
             // The subkey is not created here. If it does not already exist, nothing is written and
             // a warning is logged.
-            var key = regKeyLocalMachine.OpenSubKey(CommonConstants.SoftwareRegistryPath, true);
+            using var key = regKeyLocalMachine.OpenSubKey(CommonConstants.SoftwareRegistryPath, true);
             if (key == null)
             {
                 Logger.Warn($"Cannot open {CommonConstants.SoftwareRegistryPath} with write access.");
@@ -87,8 +88,8 @@ public static class RegistryUtils
     {
         try
         {
-            var regKeyLocalMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            var readKey = regKeyLocalMachine.OpenSubKey(CommonConstants.SoftwareRegistryPath);
+            using var regKeyLocalMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            using var readKey = regKeyLocalMachine.OpenSubKey(CommonConstants.SoftwareRegistryPath);
             // The cast assumes the stored value is a DWORD. Any other kind throws, and the catch
             // below turns that into 0.
             if (readKey != null) return (int)readKey.GetValue(valueName, 0)!;

@@ -863,7 +863,7 @@ public abstract class TcpLink : AsyncQueue<Func<Task>>
                 return string.Empty;
             }
 
-            var process = new Process
+            using var process = new Process
                           {
                               StartInfo =
                               {
