@@ -73,23 +73,23 @@ public abstract class TcpLink : AsyncQueue<Func<Task>>
         {
             try
             {
-                var awaitFindFreeTcpPortAsync = await FindFreeTcpPortAsync(tcpStartPort, tcpEndPort, excludedPortSet);
+                var freeTcpPort = await FindFreeTcpPortAsync(tcpStartPort, tcpEndPort, excludedPortSet);
 
-                if (awaitFindFreeTcpPortAsync == 0)
+                if (freeTcpPort == 0)
                 {
                     Logger.Warn("Exceeded port range -> do not open TCP binding -> TAPI will not work.");
 
                     return 0;
                 }
 
-                if (Listen(awaitFindFreeTcpPortAsync))
+                if (Listen(freeTcpPort))
                 {
-                    return awaitFindFreeTcpPortAsync;
+                    return freeTcpPort;
                 }
 
                 // If binding fails, the scan resumes just past the failed port. At most 10
                 // attempts are made before giving up.
-                tcpStartPort = awaitFindFreeTcpPortAsync + 1;
+                tcpStartPort = freeTcpPort + 1;
 
                 if (tcpStartPort > tcpEndPort)
                 {
@@ -725,19 +725,19 @@ public abstract class TcpLink : AsyncQueue<Func<Task>>
             {
                 List<ConnectedTcpSocketParams>? faultedPeers = null;
 
-                foreach (var element in _connectedTcpSocketParams)
+                foreach (var connectedTcpSocketParams in _connectedTcpSocketParams)
                 {
-                    if (remotePort == element.RemotePort)
+                    if (remotePort == connectedTcpSocketParams.RemotePort)
                     {
                         var isFaulted = false;
 
-                        SendString(str, element.ConnectedSocket, ref isFaulted);
+                        SendString(str, connectedTcpSocketParams.ConnectedSocket, ref isFaulted);
 
                         if (isFaulted)
                         {
                             faultedPeers ??= [];
 
-                            faultedPeers.Add(element);
+                            faultedPeers.Add(connectedTcpSocketParams);
                         }
                     }
                 }
