@@ -81,9 +81,9 @@ public static class Tracking
 
             _isInitialized = true;
         }
-        catch (Exception exception)
+        catch (Exception)
         {
-            _ = exception;
+            // ignored
         }
     }
 
@@ -150,10 +150,9 @@ public static class Tracking
 
     public static string CalculateAnonymizedUserId(string userName, string machineName, string domainName)
     {
-        string combinedValue    = $"{userName}@{machineName}.{domainName}";
-        string sha512HashString = combinedValue.GetSha512HashStringLower();
+        string combinedValue = $"{userName}@{machineName}.{domainName}";
 
-        return sha512HashString;
+        return combinedValue.GetSha512HashStringLower();
     }
 
     /// <summary>
